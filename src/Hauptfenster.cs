@@ -136,6 +136,8 @@ sealed class Hauptfenster : Form
         menue.ShowImageMargin = false;
         menue.Font = new Font("Segoe UI", 10f);
         menue.Padding = new Padding(4);
+        onlineEintrag = new ToolStripMenuItem(T("Onlinestatus wird geprüft …", "Checking online status …")) { Enabled = false };
+        menue.Items.Add(onlineEintrag);
         menue.Items.Add(T("Öffnen", "Open"), null, (_, _) => Nachvorn());
         menue.Items.Add(T("Nach Updates suchen", "Check for updates"), null, async (_, _) => { Nachvorn(); await UpdateSuchen(true); });
         menue.Items.Add(new ToolStripSeparator());
@@ -325,6 +327,9 @@ sealed class Hauptfenster : Form
         // above, this process never accepts guests.
         freigabe.Starten();
         fern.Starten();
+        onlineTakt.Tick += OnlineTaktTick;
+        onlineTakt.Interval = 30_000;
+        onlineTakt.Start();
     }
 
     // Favoriten: welche Geräte am Server online sind
@@ -598,7 +603,7 @@ sealed class Hauptfenster : Form
                     }
                 case "ordnerWaehlen":
                     {
-                        using var d = new FolderBrowserDialog { SelectedPath = Sitzungsfenster.Empfangsordner(daten), UseDescriptionForTitle = true };
+                        using var d = new FolderBrowserDialog { SelectedPath = Sitzungsfenster.Empfangsordner(daten) };
                         d.Description = T("Ordner für empfangene Dateien", "Folder for received files");
                         if (d.ShowDialog(this) == DialogResult.OK) daten.Setzen("dateiOrdner", d.SelectedPath);
                         antwort = Zustand();
@@ -1017,7 +1022,7 @@ sealed class Hauptfenster : Form
         // resized from an edge.
         if (ht == 0 || (WindowState == FormWindowState.Maximized && ht != 2)) return;
         ReleaseCapture();
-        SendMessage(Handle, WM_NCLBUTTONDOWN, ht, IntPtr.Zero);
+        SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)ht, IntPtr.Zero);
     }
 
     const int WM_NCCALCSIZE = 0x0083, WM_NCLBUTTONDOWN = 0x00A1, HTCAPTION = 2, WM_SIZE = 5;
