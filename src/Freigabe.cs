@@ -72,7 +72,6 @@ sealed class Freigabe(string id, string passwort, Func<string, string, Task<bool
                 : FestesPasswort != "" && pw == FestesPasswort ? null
                 : pw != Passwort ? "passwort"
                 : await fragen(name, adresse) ? null : "abgelehnt";
-            if (fehler == null && Sitzung != null) fehler = "besetzt";
             if (fehler != null)
             {
                 Start.Sitzungslog($"Abgewiesen: {name} ({adresse}): {fehler}");

@@ -87,7 +87,7 @@ static class Helfer
     {
         var b = new List<byte>();
         for (int c; (c = strom.ReadByte()) != '\n'; b.Add((byte)c))
-            if (c < 0) return b.Count > 0 ? Encoding.UTF8.GetString(b.ToArray()) : null;
+            if (c < 0) return null;
         return Encoding.UTF8.GetString(b.ToArray()).TrimEnd('\r');
     }
 

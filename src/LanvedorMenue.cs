@@ -9,13 +9,9 @@ sealed class LanvedorMenue : ToolStripProfessionalRenderer
     {
         static readonly Color Hg = Color.FromArgb(12, 22, 36), Wahl = Color.FromArgb(27, 45, 71);
         public override Color ToolStripDropDownBackground => Hg;
-        public override Color ImageMarginGradientBegin => Hg;
-        public override Color ImageMarginGradientMiddle => Hg;
-        public override Color ImageMarginGradientEnd => Hg;
         public override Color MenuBorder => Wahl;
         public override Color MenuItemBorder => Wahl;
         public override Color MenuItemSelected => Wahl;
         public override Color SeparatorDark => Wahl;
-        public override Color SeparatorLight => Hg;
     }
 }

@@ -7,20 +7,15 @@ sealed class Lizenz(string ordner)
 {
     readonly string server = new Daten(ordner).Text("server", "https://vendor.example/");
     readonly string datei = Path.Combine(ordner, "lizenz.json");
-    JsonObject? gespeichert;
+    readonly JsonObject stand = Laden(Path.Combine(ordner, "lizenz.json"));
     bool bestaetigt;   // nur was der Server in diesem Lauf bestätigt hat
 
-    JsonObject Stand
+    static JsonObject Laden(string datei)
     {
-        get
-        {
-            if (gespeichert != null) return gespeichert;
-            try { gespeichert = JsonNode.Parse(File.ReadAllText(datei)) as JsonObject; } catch { }
-            return gespeichert ??= new JsonObject();
-        }
+        try { return JsonNode.Parse(File.ReadAllText(datei)) as JsonObject ?? new JsonObject(); } catch { return new JsonObject(); }
     }
-    string Token => (string?)Stand["token"] ?? "";
-    void Speichern() => File.WriteAllText(datei, Stand.ToJsonString());
+    string Token => (string?)stand["token"] ?? "";
+    void Speichern() => File.WriteAllText(datei, stand.ToJsonString());
 
     public async Task<bool> VersionHolen()
     {
@@ -28,14 +23,14 @@ sealed class Lizenz(string ordner)
         var a = JsonNode.Parse(await http.GetStringAsync(server + "version"))!;
         foreach (var (ziel, quelle) in new[] { ("serverVersion", "version"), ("versionHinweis", "hinweis"), ("versionHinweisEn", "hinweisEn"),
                      ("downloadUrl", "downloadUrl"), ("datei", "datei"), ("sha256", "sha256") })
-            Stand[ziel] = a[quelle]?.DeepClone();
+            stand[ziel] = a[quelle]?.DeepClone();
         Speichern();
-        return Stand["serverVersion"] != null;
+        return stand["serverVersion"] != null;
     }
 
     public JsonObject Zustand()
     {
-        var z = (JsonObject)Stand.DeepClone();
+        var z = (JsonObject)stand.DeepClone();
         z.Remove("token");
         z["token"] = Token != "";
         z["bestaetigt"] = Darf();
@@ -46,7 +41,7 @@ sealed class Lizenz(string ordner)
     {
         var a = await Helfer.Senden(server + "lizenz", new { token });
         if ((bool?)a["ok"] != true) return (false, (string?)a["fehler"] ?? "");
-        Stand["token"] = token;
+        stand["token"] = token;
         bestaetigt = true;
         Speichern();
         return (true, "");
@@ -63,7 +58,7 @@ sealed class Lizenz(string ordner)
 
     public void TokenEntfernen()
     {
-        Stand.Remove("token");
+        stand.Remove("token");
         bestaetigt = false;
         Speichern();
     }

@@ -10,9 +10,8 @@ a = argparse.ArgumentParser()
 a.add_argument("--host", default="127.0.0.1")
 a.add_argument("--relay", type=int, default=47820)
 a.add_argument("--http", type=int, default=47880)
-a.add_argument("--version", help="version offered as update")
-a.add_argument("--datei", help="update file served under datei/NAME")
-a.add_argument("--code", help="the one link code the cloud accepts")
+for o in ("--version", "--datei", "--code"):  # update version and file, the one cloud link code
+    a.add_argument(o)
 args = a.parse_args()
 
 geraete, wartend, sperre = {}, {}, threading.Lock()  # ID -> (secret, socket); KENNUNG -> guest socket
@@ -21,10 +20,7 @@ geraete, wartend, sperre = {}, {}, threading.Lock()  # ID -> (secret, socket); K
 def zeile(s):
     b = b""
     while not b.endswith(b"\n"):
-        c = s.recv(1)
-        if not c:
-            raise EOFError
-        b += c
+        b += s.recv(1) or b"\n"
     return b.decode().strip()
 
 

@@ -58,10 +58,10 @@ sealed class Programm : IDisposable
     public static void Posten(string adresse, string m, object? p = null, int? r = null) =>
         new WebClient().UploadData(adresse + "nachricht", Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(new { m, p = p ?? new { }, r })));
 
-    public JsonNode? Frage(string m, object? p = null, string? adresse = null)
+    public JsonNode? Frage(string m, object? p = null)
     {
         int r = ++nr;
-        Posten(adresse ?? Url, m, p, r);
+        Posten(Url, m, p, r);
         return Ereignis("antwort", d => (int?)d!["r"] == r)?["d"];
     }
 

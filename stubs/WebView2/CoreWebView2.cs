@@ -1,7 +1,5 @@
-// Stand-in for the WebView2 runtime (Microsoft.Web.WebView2.Core) under Mono, with the real package's names.
-// Each CoreWebView2 serves its page on http://127.0.0.1:PORT/ (WEBVIEW2_PORT, default 47900, then the next
-// ports): GET raises WebResourceRequested, POST /nachricht WebMessageReceived, and PostWebMessageAsString
-// reaches the page through the event stream /ereignisse; HTML gets window.chrome.webview injected.
+// Stand-in for the WebView2 runtime (Microsoft.Web.WebView2.Core) under Mono: each CoreWebView2 serves its page on
+// http://127.0.0.1:PORT/ (WEBVIEW2_PORT, default 47900, then the next); messages go through /nachricht and /ereignisse.
 using System.Net;
 using System.Text;
 
