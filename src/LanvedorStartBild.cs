@@ -23,6 +23,7 @@ sealed class LanvedorStartBild : Form
         Controls.Add(new Label { Text = titel, Font = new Font("Segoe UI", 16f), AutoSize = true, Location = new Point(96, 38) });
         Controls.Add(new Label { Text = englisch ? "Starting …" : "Wird gestartet …", AutoSize = true, Location = new Point(98, 74) });
         besitzer.FormClosed += (_, _) => Fertig();
+        if (oben) besitzer.Shown += (_, _) => BringToFront();   // auch ohne Fenstermanager über dem Hauptfenster
         Show();
         Refresh();
     }
