@@ -31,13 +31,13 @@ sealed class Dienst : ServiceBase
             using var p = Process.Start(new ProcessStartInfo(Application.ExecutablePath, an ? "--dienst-an" : "--dienst-aus")
                 { UseShellExecute = true, Verb = "runas" })!;
             await Task.Run(p.WaitForExit);
-            return p.ExitCode == 0 ? null : "Fehlercode " + p.ExitCode;
+            return p.ExitCode == 0 ? null : new System.ComponentModel.Win32Exception(p.ExitCode).Message;
         }
         catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == 1223) { return "abgebrochen"; }
         catch (Exception e) { return e.Message; }
     }
 
-    // läuft mit Adminrechten: Dienst über sc.exe anlegen und starten oder anhalten und löschen
+    // läuft mit Adminrechten: Dienst über sc.exe anlegen und starten oder anhalten und löschen; Ergebnis ist ein Windows-Fehlercode
     public static int Einrichten(bool an)
     {
         static int Sc(string befehl)
@@ -52,7 +52,7 @@ sealed class Dienst : ServiceBase
             int code = Sc($"create \"{Name}\" binPath= \"\\\"{Application.ExecutablePath}\\\" --dienst\" start= auto");
             return code != 0 ? code : Sc($"start \"{Name}\"");
         }
-        catch (Exception e) { Start.Protokoll("Dienst einrichten: " + e.Message); return 1; }
+        catch (Exception e) { Start.Protokoll("Dienst einrichten: " + e.Message); return (e as System.ComponentModel.Win32Exception)?.NativeErrorCode ?? 1; }
     }
 
     protected override void OnStart(string[] args) => takt = new System.Threading.Timer(_ => Pruefen(), null, 0, 10_000);
