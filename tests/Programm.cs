@@ -23,7 +23,12 @@ sealed class Programm : IDisposable
     {
         Home = home ?? Path.Combine(Path.GetTempPath(), "bt" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Ordner);
-        if (einstellungen != null) File.WriteAllText(Path.Combine(Ordner, "einstellungen.json"), System.Text.Json.JsonSerializer.Serialize(einstellungen));
+        // ohne eigene Angabe zeigen Vermittlung und Herstellerserver auf geschlossene Ports dieses Rechners
+        var e = JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(einstellungen ?? new { }))!.AsObject();
+        e["erlauben"] ??= true;
+        e["vermittlung"] ??= "127.0.0.1:" + FreierPort();
+        e["server"] ??= $"http://127.0.0.1:{FreierPort()}/";
+        if (einstellungen != null || home == null) File.WriteAllText(Path.Combine(Ordner, "einstellungen.json"), e.ToJsonString());
         var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../src/bin/Debug/net48/BriveTia.exe"));
         var si = new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false, RedirectStandardOutput = true };
         si.EnvironmentVariables["HOME"] = Home;

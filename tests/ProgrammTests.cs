@@ -9,7 +9,7 @@ public class ProgrammTests
     [Fact]
     public void StartZeigtZustandUndSeite()
     {
-        using var p = new Programm(new { server = $"http://127.0.0.1:{Programm.FreierPort()}/" });
+        using var p = new Programm();
         var z = p.Frage("bereit")!;
         Assert.Equal("", (string)p.Frage("updateSuchen")!["geprueft"]!);
         Assert.Matches(@"^[1-9]\d{8}$", (string)z["id"]!);

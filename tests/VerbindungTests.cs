@@ -14,7 +14,7 @@ public class VerbindungTests
     public void GastgeberRegelnBilderChatUndDatei()
     {
         var empfang = Path.Combine(Path.GetTempPath(), "bt-empfang" + Guid.NewGuid().ToString("N"));
-        var p = new Programm(new { erlauben = true, dateiOrdner = empfang });
+        var p = new Programm(new { dateiOrdner = empfang });
         string pw = (string)p.Frage("bereit")!["passwort"]!;
         Assert.Equal("passwort", Gast("falsch12").Result.Fehler);
         var abgelehnt = Gast(pw);
@@ -72,9 +72,9 @@ public class VerbindungTests
     public void ProgrammVerbindetUeberLanUndVermittlung()
     {
         using var server = new Server();
-        using var a = new Programm(new { erlauben = true, vermittlung = server.Relay });
+        using var a = new Programm(new { vermittlung = server.Relay });
         var za = a.Zustand(z => (bool)z["server"]!);
-        using var b = new Programm(new { erlauben = true, vermittlung = server.Relay });
+        using var b = new Programm(new { vermittlung = server.Relay });
         var lan = Task.Run(() => b.Frage("verbinden", new { ziel = "127.0.0.1", passwort = (string)za["passwort"]! }));
         a.Ereignis("anfrage");
         a.Sende("anfrageAntwort", new { ok = true });
@@ -100,7 +100,7 @@ public class VerbindungTests
         var fremd = new Fernzugang(server.Relay, id, "fremd", _ => Task.CompletedTask) { Aktiv = true };
         fremd.Starten();
         for (int i = 0; i < 50 && !fremd.Verbunden; i++) Thread.Sleep(100);
-        using var q = new Programm(new { erlauben = true, vermittlung = server.Relay }, home);
+        using var q = new Programm(new { vermittlung = server.Relay }, home);
         Assert.Matches(@"^[1-9]\d{8}$", (string)q.Zustand(z => (string)z["id"]! != id)["id"]!);
         fremd.Stoppen();
     }
