@@ -52,7 +52,8 @@ public class ProgrammTests
             Assert.Null((string?)gemerkt["fehler"]);
             Assert.True((bool)gemerkt["zustand"]!["dienstGefragt"]!);
             Assert.NotNull((string?)p.Frage("dienst", new { an = true })!["fehler"]);
-            Thread.Sleep(4000);
+            var log = Path.Combine(p.Ordner, "sitzungen.log");
+            for (int i = 0; i < 300 && !(File.Exists(log) && File.ReadAllText(log).Contains("Dienst automatisch")); i++) Thread.Sleep(100);
         }
         using (var p = new Programm(home: home))
         {
