@@ -217,8 +217,8 @@ sealed class Hauptfenster : Form
         try
         {
             if (lizenz != null) { await lizenz.Nachpruefen(); Senden("lizenz", lizenz.Zustand()); }
-            else await konto!.VersionHolen();
-            // This is skipped when the check throws, so the time shows only successful checks.
+            else if (!await konto!.VersionHolen()) throw new InvalidOperationException("keine Version");
+            // This is skipped when the check throws or finds no version, so the time shows only successful checks.
             updateGeprueft = DateTime.Now.ToString("dd.MM.yyyy HH:mm");
         }
         catch { }
@@ -263,6 +263,7 @@ sealed class Hauptfenster : Form
                     "BriveTia Client", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                 Process.Start(new ProcessStartInfo("https://go.microsoft.com/fwlink/p/?LinkId=2124703")
                     { UseShellExecute = true });
+            wirklichBeenden = true;
             Close();
             return;
         }

@@ -74,7 +74,8 @@ public class VerbindungTests
         using var server = new Server();
         using var a = new Programm(new { vermittlung = server.Relay });
         var za = a.Zustand(z => (bool)z["server"]!);
-        using var b = new Programm(new { vermittlung = server.Relay });
+        using var b = new Programm(new { vermittlung = server.Relay, favoriten = new[] { new { id = (string)za["id"]! } } });
+        Assert.Equal((string)za["id"]!, (string)b.Ereignis("online", sekunden: 40)!["ids"]![0]!);   // vom Onlinetakt
         var lan = Task.Run(() => b.Frage("verbinden", new { ziel = "127.0.0.1", passwort = (string)za["passwort"]! }));
         a.Ereignis("anfrage");
         a.Sende("anfrageAntwort", new { ok = true });
