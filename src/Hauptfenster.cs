@@ -531,7 +531,7 @@ sealed class Hauptfenster : Form
                 case "min": WindowState = FormWindowState.Minimized; break;
                 case "max": WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized; break;
                 case "zu": Close(); break;
-                case "ziehen": Systemschleife(2); break;   // ganze Titelzeile zieht das Fenster
+                case "ziehen": Systemschleife(HTCAPTION); break;   // ganze Titelzeile zieht das Fenster
                 case "groesse":
                     {
                         // These are the Win32 hit-test codes for the edges and corners. Left is
@@ -1019,9 +1019,9 @@ sealed class Hauptfenster : Form
     /// </summary>
     void Systemschleife(int ht)
     {
-        // Code 0 is unknown. A maximized window may only be dragged by the caption (2), never
+        // Code 0 is unknown. A maximized window may only be dragged by the caption, never
         // resized from an edge.
-        if (ht == 0 || (WindowState == FormWindowState.Maximized && ht != 2)) return;
+        if (ht == 0 || (WindowState == FormWindowState.Maximized && ht != HTCAPTION)) return;
         ReleaseCapture();
         SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)ht, IntPtr.Zero);
     }
