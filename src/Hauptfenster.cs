@@ -334,7 +334,7 @@ sealed class Hauptfenster : Form
     }
 
     // Favoriten: welche Geräte am Server online sind
-    async void OnlineTaktTick(object a, EventArgs b)
+    async void OnlineTaktTick(object? s, EventArgs e)
     {
         await OnlinePruefen();
     }
@@ -359,7 +359,7 @@ sealed class Hauptfenster : Form
                 if (onlineEintrag != null) onlineEintrag.Text = info;
                 // The tray tooltip is cut to 63 characters. The prefix "BriveTia Client\n" takes
                 // 16, which leaves 47 for the status text.
-                if (symbol != null) { var links = "BriveTia Client\n" + info; symbol.Text = links.Length > 63 ? links[..63] : links; }
+                if (symbol != null) { var text = "BriveTia Client\n" + info; symbol.Text = text.Length > 63 ? text[..63] : text; }
             }));
         }
         catch { }
@@ -377,7 +377,7 @@ sealed class Hauptfenster : Form
             lanvedorId = Daten.LanvedorId(versuch);
             freigabe.Id = lanvedorId;
             fern.Id = lanvedorId;
-            Senden("glxid", new { id = lanvedorId, idText = Daten.Formatiert(lanvedorId) });
+            Senden("id", new { id = lanvedorId, idText = Daten.Formatiert(lanvedorId) });
         }
         else Senden("server", fern.Verbunden);
     }
@@ -676,9 +676,9 @@ sealed class Hauptfenster : Form
                         daten.Setzen("dienstGefragt", true);
                         // nurMerken only records that the user was asked. A missing "an" means
                         // install.
-                        string? zu = p["nurMerken"]?.GetValue<bool>() == true ? null
+                        string? fehler = p["nurMerken"]?.GetValue<bool>() == true ? null
                             : await Dienst.AlsAdmin(p["an"]?.GetValue<bool>() != false);
-                        antwort = new { fehler = zu, zustand = Zustand() };
+                        antwort = new { fehler, zustand = Zustand() };
                         break;
                     }
                 case "updateInfo":
